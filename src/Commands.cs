@@ -6,16 +6,19 @@ namespace Celeste.Mod.FenriTo;
 
 public static class Commands
 {
+    [Command("alvetec_tell5b", "Tells whether 5B easy mode is on")]
     public static void CmdTell5B() {
         if (SaveData.Instance == null) return;
         Engine.Commands.Log($"{TheoManager.Is5BEasyMode()}");
     }
 
+    [Command("alvetec_change5b", "Turns 5B easy mode on (true) or off (false)")]
     public static void CmdChange5B(bool easy) {
         if (SaveData.Instance == null) return;
         TheoManager.Set5BEasyMode(easy);
     }
 
+    [Command("alvetec_teleport", "Teleports the player to the named room")]
     public static void CmdTeleport(string room) {
         Player player = Engine.Scene.Tracker.GetEntity<Player>();
         if (player != null) {
@@ -23,15 +26,18 @@ public static class Commands
         }
     }
 
+    [Command("alvetec_find_intro_car", "Sets (or with false clears) the found-all-intro-cars flag")]
     public static void CmdFindIntroCar(bool setTo = true) {
         Util.SetFoundAllCars(SaveData.Instance, setTo);
     }
 
+    [Command("alvetec_find_car_key", "Sets (or with false clears) the found-car-key flag")]
     public static void CmdFindCarKey(bool setTo = true)
     {
         Util.SetFoundCarKey(SaveData.Instance, setTo);
     }
 
+    [Command("alvetec_collect_all", "Collects everything in each mode of the last area played")]
     public static void CmdCollectAll() {
         if (SaveData.Instance == null) return;
         AreaKey area = SaveData.Instance.LastArea_Safe;
@@ -40,6 +46,7 @@ public static class Commands
         CollectAll(areaData);
     }
 
+    [Command("alvetec_collect_set", "Collects everything in the level set of the last area played")]
     public static void CmdCollectSet() {
         if (SaveData.Instance == null) return;
         AreaKey area = SaveData.Instance.LastArea_Safe;
@@ -55,6 +62,7 @@ public static class Commands
         SaveData.Instance.GetLevelSetStatsFor(area.LevelSet).UnlockedAreas = count - 1;
     }
 
+    [Command("alvetec_collect_vanilla", "Collects everything in the vanilla areas")]
     public static void CmdCollectVanilla() {
         // Area IDs 0 to 10 are the same range that CollectAll treats as vanilla.
         for (int i = 0; i < 11; i++) {

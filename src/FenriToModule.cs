@@ -61,6 +61,8 @@ public class FenriToModule : EverestModule {
         StrawberrySeedNoAttach.Load();
         FinalRoomClearTrigger.Load();
         FlagSwitch.Load();
+        GoldenBerryNoFlyingAway.Load();
+        KeyManager.Load();
         SeedKey.Load();
         SeekerBerry.Load();
         SeekerBerrySeed.Load();
@@ -93,6 +95,8 @@ public class FenriToModule : EverestModule {
         StrawberrySeedNoAttach.Unload();
         FinalRoomClearTrigger.Unload();
         FlagSwitch.Unload();
+        GoldenBerryNoFlyingAway.Unload();
+        KeyManager.Unload();
         SeedKey.Unload();
         SeekerBerry.Unload();
         SeekerBerrySeed.Unload();

@@ -8,11 +8,13 @@ using Celeste.Mod.Entities;
 namespace Celeste.Mod.FenriTo
 {
     [CustomEntity("FenriTo/goldenDashlessKey")]
+    [Tracked(false)]
     public class GoldenDashlessKey : Entity
     {
         private const string CollectedKeyFlag = "AlvetecDashlessKeyCollected";
         private Key key;
         private Session session;
+        public Follower follower => key?.follower;
 
         public GoldenDashlessKey(EntityData data, Vector2 offset) : base(data.Position + offset)
         {

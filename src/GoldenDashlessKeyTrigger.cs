@@ -17,9 +17,9 @@ namespace Celeste.Mod.FenriTo
         {
             base.Awake(scene);
             GoldenDashlessKey key = scene.Tracker.GetEntity<GoldenDashlessKey>();
-            // Switches and gates are cleared when the room has no key or the key already follows
-            // someone.
-            if (key == null || key.follower.HasLeader)
+            // Switches and gates are cleared when the room has no key, when no key was made, or when
+            // the key already follows someone.
+            if (key?.follower == null || key.follower.HasLeader)
             {
                 foreach (Entity t in scene.Tracker.GetEntities<TouchSwitch>())
                 {
