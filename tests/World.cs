@@ -57,14 +57,16 @@ public abstract class World : IDisposable {
         return save;
     }
 
-    /// <summary>Loads a room of an area as the level does, and runs the frame that adds its entities.</summary>
-    public static Level Load(AreaKey area, string room) {
-        Level level = new Level { Session = new Session(area) { Level = room } };
+    /// <summary>Loads the session's room as the level does, and runs the frame that adds its entities.</summary>
+    public static Level Load(Session session) {
+        Level level = new Level { Session = session };
         Engine.Scene = level;
         level.LoadLevel(Player.IntroTypes.None);
         level.Update();
         return level;
     }
+
+    public static Level Load(AreaKey area, string room) => Load(new Session(area) { Level = room });
 
     public static void Frames(Level level, int count = 1) {
         for (int i = 0; i < count; i++)
