@@ -128,7 +128,6 @@ public class MapData {
 public class LevelData {
     public string Name;
     public Rectangle Bounds;
-    public bool DisableDownTransition;
     public List<EntityData> Entities = new List<EntityData>();
     public List<EntityData> Triggers = new List<EntityData>();
 }
@@ -389,16 +388,13 @@ public class Holdable : Component {
 
 public class Leader : Component {
     public List<Follower> Followers = new List<Follower>();
-    public Vector2 Position;
 
     public Leader(Vector2 position) {
-        Position = position;
     }
 
     public void GainFollower(Follower follower) {
         Followers.Add(follower);
         follower.Leader = this;
-        follower.OnGainLeader?.Invoke();
     }
 
     public void LoseFollower(Follower follower) {
@@ -416,7 +412,6 @@ public class Leader : Component {
 
 public class Follower : Component {
     public Leader Leader;
-    public Action OnGainLeader;
     public Action OnLoseLeader;
 
     public bool HasLeader => Leader != null;
@@ -434,11 +429,9 @@ public class PlayerCollider : Component {
 
 public class SeekerCollider : Component {
     public Action<Seeker> OnCollide;
-    public Collider Collider;
 
     public SeekerCollider(Action<Seeker> onCollide, Collider collider = null) {
         OnCollide = onCollide;
-        Collider = collider;
     }
 }
 
@@ -459,7 +452,7 @@ public class BloomPoint : Component {
 
 [Tracked]
 public class Player : Actor {
-    public enum IntroTypes { None, Respawn, Transition }
+    public enum IntroTypes { None, Respawn }
 
     public Level level;
     public Leader Leader;
@@ -519,7 +512,7 @@ public class Player : Actor {
 
 [Tracked(true)]
 public class Trigger : Entity {
-    public enum PositionModes { NoEffect, LeftToRight, RightToLeft }
+    public enum PositionModes { LeftToRight }
 
     public bool Triggered;
 
@@ -537,10 +530,7 @@ public class Trigger : Entity {
     public virtual void OnLeave(Player player) {
     }
 
-    public float GetPositionLerp(Player player, PositionModes mode) {
-        float lerp = MathHelper.Clamp((player.X - Left) / Width, 0f, 1f);
-        return mode == PositionModes.LeftToRight ? lerp : mode == PositionModes.RightToLeft ? 1f - lerp : 1f;
-    }
+    public float GetPositionLerp(Player player, PositionModes mode) => MathHelper.Clamp((player.X - Left) / Width, 0f, 1f);
 }
 
 public class CameraOffsetTrigger : Trigger {
@@ -663,7 +653,7 @@ public class InvisibleBarrier : Solid {
 }
 
 public class TempleGate : Solid {
-    public enum Types { NearestSwitch, CloseBehindPlayer, HoldingTheo, TouchSwitches }
+    public enum Types { NearestSwitch, TouchSwitches }
 
     public Types Type;
 
@@ -728,7 +718,7 @@ public class HeartGem : Entity {
     }
 }
 
-public enum CrystalColor { Blue, Red, Purple, Rainbow }
+public enum CrystalColor { Blue, Rainbow }
 
 public class CrystalStaticSpinner : Entity {
     public CrystalColor color;

@@ -135,9 +135,9 @@ public static class Snapshots {
     public const string music_mains_mute = "snapshot:/music_mains_mute";
 }
 
-public enum RumbleStrength { Light, Medium, Strong }
+public enum RumbleStrength { Light, Medium }
 
-public enum RumbleLength { Short, Medium, Long }
+public enum RumbleLength { Medium, Long }
 
 /// <summary>The controller is not here: the menu buttons are pressed by setting them, and nothing rumbles.</summary>
 public static class Input {
@@ -228,11 +228,9 @@ public class ReturnMapHint : Entity {
 
 public class AreaCompleteTitle : Entity {
     public string Text;
-    public float Scale;
 
     public AreaCompleteTitle(Vector2 position, string text, float scale) : base(position) {
         Text = text;
-        Scale = scale;
     }
 }
 
@@ -310,11 +308,9 @@ public class OuiJournalPage {
         }
     }
 
-    public OuiJournal Journal;
     public string PageTexture;
 
     public OuiJournalPage(OuiJournal journal) {
-        Journal = journal;
     }
 
     public virtual void Redraw(VirtualRenderTarget buffer) {

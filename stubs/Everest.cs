@@ -33,11 +33,10 @@ public static class Everest {
     /// <summary>Registers the module's custom entities, strawberries and commands, then loads it.</summary>
     public static void Register(EverestModule module) {
         foreach (Type type in module.GetType().Assembly.GetTypes()) {
-            RegisterStrawberryAttribute berry = type.GetCustomAttribute<RegisterStrawberryAttribute>();
             foreach (string id in type.GetCustomAttribute<CustomEntityAttribute>()?.IDs ?? new string[0]) {
                 customEntities[id] = type;
-                if (berry != null && !StrawberryRegistry.GetRegisteredBerries().Any(registered => registered.entityName == id))
-                    StrawberryRegistry.GetRegisteredBerries().Add(new StrawberryRegistry.RegisteredBerry { entityName = id, isTracked = berry.isTracked });
+                if (type.IsDefined(typeof(RegisterStrawberryAttribute)) && !StrawberryRegistry.GetRegisteredBerries().Any(registered => registered.entityName == id))
+                    StrawberryRegistry.GetRegisteredBerries().Add(new StrawberryRegistry.RegisteredBerry { entityName = id });
             }
             foreach (MethodInfo method in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)) {
                 if (method.IsDefined(typeof(Command)))
@@ -107,11 +106,10 @@ public class LevelSetStats {
 public static class StrawberryRegistry {
     public class RegisteredBerry {
         public string entityName;
-        public bool isTracked;
     }
 
     private static readonly List<RegisteredBerry> registeredBerries = new List<RegisteredBerry> {
-        new RegisteredBerry { entityName = "strawberry", isTracked = true },
+        new RegisteredBerry { entityName = "strawberry" },
         new RegisteredBerry { entityName = "goldenBerry" },
         new RegisteredBerry { entityName = "memorialTextController" },
     };
@@ -134,12 +132,7 @@ public class CustomEntityAttribute : Attribute {
 
 [AttributeUsage(AttributeTargets.Class)]
 public class RegisterStrawberryAttribute : Attribute {
-    public bool isTracked;
-    public bool blocksNormalCollection;
-
     public RegisterStrawberryAttribute(bool tracked, bool blocksNormalCollection) {
-        isTracked = tracked;
-        this.blocksNormalCollection = blocksNormalCollection;
     }
 }
 

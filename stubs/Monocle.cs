@@ -179,12 +179,10 @@ public class Entity {
     public float X { get => Position.X; set => Position.X = value; }
     public float Y { get => Position.Y; set => Position.Y = value; }
     public float Width => Collider?.Width ?? 0f;
-    public float Height => Collider?.Height ?? 0f;
     public float Left { get => X + (Collider?.Position.X ?? 0f); set => X = value - (Collider?.Position.X ?? 0f); }
     public float Right => Left + Width;
     public float Top => Y + (Collider?.Position.Y ?? 0f);
-    public float Bottom => Top + Height;
-    public Vector2 Center => new Vector2(Left + Width / 2f, Top + Height / 2f);
+    public Vector2 Center => new Vector2(Left + Width / 2f, Top + (Collider?.Height ?? 0f) / 2f);
 
     public virtual void Added(Scene scene) {
         Scene = scene;
@@ -253,8 +251,6 @@ public class Component {
 
     public Entity Entity { get; private set; }
 
-    public Scene Scene => Entity?.Scene;
-
     public virtual void Added(Entity entity) {
         Entity = entity;
     }
@@ -264,9 +260,6 @@ public class Component {
     }
 
     public virtual void Update() {
-    }
-
-    public virtual void Render() {
     }
 
     public void RemoveSelf() => Entity?.Remove(this);
@@ -367,19 +360,16 @@ public class Tween : Component {
     public enum TweenMode { Persist, Oneshot }
 
     public TweenMode Mode { get; private set; }
-    public float Eased { get; private set; }
-    private Ease.Easer easer;
-    private float duration;
-    private float time;
+    private float timeLeft;
 
+    /// <summary>Nothing is drawn, so the tween eases nothing: it only runs its time.</summary>
     public static Tween Create(TweenMode mode, Ease.Easer easer, float duration, bool start = false) {
-        return new Tween { Mode = mode, easer = easer, duration = duration, Active = start };
+        return new Tween { Mode = mode, timeLeft = duration, Active = start };
     }
 
     public override void Update() {
-        time = Math.Min(time + Engine.DeltaTime, duration);
-        Eased = easer(duration <= 0f ? 1f : time / duration);
-        if (time >= duration) {
+        timeLeft -= Engine.DeltaTime;
+        if (timeLeft <= 0f) {
             Active = false;
             if (Mode == TweenMode.Oneshot)
                 RemoveSelf();
@@ -416,12 +406,11 @@ public class GraphicsComponent : Component {
 
 /// <summary>A sprite with no frames loaded: playing an animation ends at once.</summary>
 public class Sprite : GraphicsComponent {
-    public string CurrentAnimationID { get; private set; }
     public bool Animating { get; private set; }
 
-    public void Play(string id, bool restart = false, bool randomizeFrame = false) {
-        CurrentAnimationID = id;
-        Animating = false;
+    public void Play(string id, bool restart = false, bool randomizeFrame = false) => Animating = false;
+
+    public void Render() {
     }
 }
 
@@ -455,10 +444,10 @@ public class MTexture {
     }
 }
 
+/// <summary>Nothing is drawn, so a wiggle moves nothing.</summary>
 public class Wiggler : Component {
-    public float Value { get; private set; }
-
-    public void Start() => Value = 1f;
+    public void Start() {
+    }
 }
 
 public class SineWave : Component {
@@ -513,11 +502,9 @@ public class VirtualButton {
 [AttributeUsage(AttributeTargets.Method)]
 public class Command : Attribute {
     public string Name;
-    public string Help;
 
     public Command(string name, string help) {
         Name = name;
-        Help = help;
     }
 }
 

@@ -34,7 +34,7 @@ public class GoldenTests : World {
     }
 
     [Fact]
-    public void FullClearRulesOfModesCassetteLleweradAndGoldens() {
+    public void FullClearRulesOfModesCassetteLlewerafAndGoldens() {
         Chapters();
         Session session = Run("Dong_0/1YticNekasrof", AreaMode.Normal, false, 2, 1);
         Assert.False(session.IsAlvetecFullClear());
