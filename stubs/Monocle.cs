@@ -131,10 +131,9 @@ public class Tracker {
             yield return trackedAs.TrackedAsType;
     }
 
-    private List<Entity> Of(Type type) {
+    private List<Entity> Of(Type type, bool adding = false) {
         if (!entities.TryGetValue(type, out List<Entity> list)) {
-            if (!type.IsDefined(typeof(Tracked), false) && !AppDomain.CurrentDomain.GetAssemblies().SelectMany(assembly => assembly.GetTypes())
-                .Any(other => other.GetCustomAttributes<TrackedAs>(false).Any(trackedAs => trackedAs.TrackedAsType == type)))
+            if (!adding && !type.IsDefined(typeof(Tracked), false))
                 throw new KeyNotFoundException($"{type.Name} is not a tracked entity type");
             entities[type] = list = new List<Entity>();
         }
@@ -143,12 +142,12 @@ public class Tracker {
 
     public void EntityAdded(Entity entity) {
         foreach (Type type in TrackedTypes(entity.GetType()).Distinct())
-            Of(type).Add(entity);
+            Of(type, true).Add(entity);
     }
 
     public void EntityRemoved(Entity entity) {
         foreach (Type type in TrackedTypes(entity.GetType()).Distinct())
-            Of(type).Remove(entity);
+            Of(type, true).Remove(entity);
     }
 
     public T GetEntity<T>() where T : Entity => Of(typeof(T)).FirstOrDefault() as T;
