@@ -49,6 +49,6 @@ Console.WriteLine($"session flags: {string.Join(", ", level.Session.Flags)}");
 Engine.Commands.ExecuteCommand("alvetec_collect_all", new string[0]);
 Console.WriteLine("alvetec_collect_all logged:");
 Engine.Commands.Lines.ForEach(line => Console.WriteLine("  " + line));
-Console.WriteLine($"strawberries in the save: {SaveData.Instance.TotalStrawberries}");
+Console.WriteLine($"strawberries in the save: {SaveData.Instance.LevelSets[0].TotalStrawberries}");
 
 Everest.Unregister(module);

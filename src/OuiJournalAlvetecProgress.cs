@@ -12,7 +12,6 @@ public class OuiJournalAlvetecProgress : OuiJournalPage {
     public Table table;
 
     public OuiJournalAlvetecProgress(OuiJournal journal) : base(journal) {
-        PageTexture = "page";
         Vector2 justify = new Vector2(0.5f, 0.5f);
         Color color = Color.Black * 0.6f;
         FenriToModuleSaveData save = FenriToModule.AlvetecSaveData;

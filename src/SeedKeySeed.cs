@@ -12,11 +12,9 @@ namespace Celeste.Mod.FenriTo;
 public class SeedKeySeed : Entity {
     private SeedKey seedKey;
     public Follower Follower;
-    public int Index;
 
     public SeedKeySeed(SeedKey seedKey, Vector2 position, int index) : base(position) {
         this.seedKey = seedKey;
-        Index = index;
         Depth = -100;
         Collider = new Hitbox(12f, 12f, -6f, -6f);
         Add(Follower = new Follower());

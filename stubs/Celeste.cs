@@ -221,7 +221,6 @@ public class SaveData {
     public Assists Assists;
     public AreaKey LastArea_Safe;
     public int UnlockedAreas;
-    public int TotalStrawberries;
     /// <summary>The stats of every area, by area ID.</summary>
     public List<AreaStats> Areas_Safe = new List<AreaStats>();
     public List<LevelSetStats> LevelSets = new List<LevelSetStats>();
@@ -258,7 +257,6 @@ public class SaveData {
         AreaModeStats mode = Areas_Safe[area.ID].Modes[(int)area.Mode];
         if (mode.Strawberries.Add(strawberry)) {
             mode.TotalStrawberries++;
-            TotalStrawberries++;
             GetLevelSetStatsFor(area.LevelSet).TotalStrawberries++;
         }
     }
@@ -298,7 +296,6 @@ public class Level : Scene {
     public Camera Camera = new Camera();
     public Vector2 CameraOffset;
     public bool Frozen;
-    public bool InCutscene;
     public FormationBackdrop FormationBackdrop = new FormationBackdrop();
     public DisplacementRenderer Displacement = new DisplacementRenderer();
 
@@ -361,7 +358,8 @@ public class Level : Scene {
         return target;
     }
 
-    public void EndCutscene() => InCutscene = false;
+    public void EndCutscene() {
+    }
 }
 
 public class Actor : Entity {
@@ -374,7 +372,7 @@ public class Actor : Entity {
     }
 
     public bool MoveV(float moveV, Action<Vector2> onCollide = null, Solid pusher = null) {
-        Y += moveV;
+        Position.Y += moveV;
         return false;
     }
 }
@@ -1008,7 +1006,6 @@ public abstract class CutsceneEntity : Entity {
     public override void Added(Scene scene) {
         base.Added(scene);
         Level = scene as Level;
-        Level.InCutscene = true;
         OnBegin(Level);
     }
 

@@ -308,8 +308,6 @@ public class OuiJournalPage {
         }
     }
 
-    public string PageTexture;
-
     public OuiJournalPage(OuiJournal journal) {
     }
 

@@ -176,11 +176,10 @@ public class Entity {
     }
 
     public float X { get => Position.X; set => Position.X = value; }
-    public float Y { get => Position.Y; set => Position.Y = value; }
     public float Width => Collider?.Width ?? 0f;
     public float Left { get => X + (Collider?.Position.X ?? 0f); set => X = value - (Collider?.Position.X ?? 0f); }
     public float Right => Left + Width;
-    public float Top => Y + (Collider?.Position.Y ?? 0f);
+    public float Top => Position.Y + (Collider?.Position.Y ?? 0f);
     public Vector2 Center => new Vector2(Left + Width / 2f, Top + (Collider?.Height ?? 0f) / 2f);
 
     public virtual void Added(Scene scene) {
@@ -264,7 +263,7 @@ public class Component {
     public void RemoveSelf() => Entity?.Remove(this);
 }
 
-public class ComponentList : IEnumerable<Component> {
+public class ComponentList {
     private readonly Entity entity;
     private readonly List<Component> components = new List<Component>();
 
@@ -293,9 +292,6 @@ public class ComponentList : IEnumerable<Component> {
         }
     }
 
-    public IEnumerator<Component> GetEnumerator() => components.GetEnumerator();
-
-    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
 /// <summary>Runs an enumerator one step a frame: a number waits that many seconds, an enumerator runs nested.</summary>
@@ -303,8 +299,6 @@ public class Coroutine : Component {
     private readonly Stack<IEnumerator> enumerators = new Stack<IEnumerator>();
     private readonly bool removeOnComplete;
     private float waitTimer;
-
-    public bool Finished { get; private set; }
 
     public Coroutine(IEnumerator functionCall, bool removeOnComplete = true) {
         enumerators.Push(functionCall);
@@ -327,7 +321,6 @@ public class Coroutine : Component {
         } else {
             enumerators.Pop();
             if (enumerators.Count == 0) {
-                Finished = true;
                 Active = false;
                 if (removeOnComplete)
                     RemoveSelf();

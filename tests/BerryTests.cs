@@ -8,10 +8,7 @@ using Xunit;
 namespace FenriTo.Tests;
 
 public class BerryTests : World {
-    private static Level Reflection(params EntityData[] entities) {
-        Areas(("Dong_0/6Noitcelfer", 1, new[] { Room("a-00", entities.Prepend(Data("player", 300, 170)).ToArray()) }));
-        return Load(Key("Dong_0/6Noitcelfer"), "a-00");
-    }
+    private static Level Reflection(params EntityData[] entities) => Play("Dong_0/6Noitcelfer", Data("player", 300, 170), entities);
 
     [Fact]
     public void Job21_SeekerCarriesAndCollectsItsBerryAndGathersItsSeeds() {

@@ -93,7 +93,7 @@ public class ChapterTests : World {
         Assert.Equal("Dong_0_Unlock_BSide", Call(typeof(FenriToModule), "AlvetecUnlockBSideKey", "OVERWORLD_REMIX_UNLOCKED", panel));
 
         Level level = Load(Key("Dong_0/0Eugolorp"), "a-00");
-        Assert.True((bool)Call(typeof(FenriToModule), "AlvetecReturnMapRender", new ReturnMapHint(), Vector2.Zero, 10f, 2f) == false);
+        Assert.False((bool)Call(typeof(FenriToModule), "AlvetecReturnMapRender", new ReturnMapHint(), Vector2.Zero, 10f, 2f));
         ReturnMapHint hint = new ReturnMapHint();
         level.Add(hint);
         Frames(level);

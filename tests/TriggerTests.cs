@@ -13,10 +13,7 @@ public class BadelineBoostTeleport : Entity {
 }
 
 public class TriggerTests : World {
-    private static Level Summit(params EntityData[] entities) {
-        Areas(("Dong_0/7TimmusEht", 1, new[] { Room("a-00", entities.Prepend(Data("player", 20, 20)).ToArray()) }));
-        return Load(Key("Dong_0/7TimmusEht"), "a-00");
-    }
+    private static Level Summit(params EntityData[] entities) => Play("Dong_0/7TimmusEht", Data("player", 20, 20), entities);
 
     [Fact]
     public void Job22_SeekerTeleportControllerNamesTheTargetRoom() {

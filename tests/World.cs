@@ -68,6 +68,12 @@ public abstract class World : IDisposable {
 
     public static Level Load(AreaKey area, string room) => Load(new Session(area) { Level = room });
 
+    /// <summary>Loads room a-00 of a one-mode area that holds only this room, with its player and entities.</summary>
+    public static Level Play(string sid, EntityData player, EntityData[] entities) {
+        Areas((sid, 1, new[] { Room("a-00", entities.Prepend(player).ToArray()) }));
+        return Load(Key(sid), "a-00");
+    }
+
     public static void Frames(Level level, int count = 1) {
         for (int i = 0; i < count; i++)
             level.Update();
