@@ -288,7 +288,7 @@ public class FenriToModule : EverestModule {
         }
 
         string text = Dialog.Clean(
-                $"Dong_0_Complete_{(int)area.Mode}{(area.Mode == AreaMode.Normal && session.FullClear ? "_Fullclear" : "")}");
+                $"Dong_0_Complete_{area.Mode}{(area.Mode == AreaMode.Normal && session.FullClear ? "_Fullclear" : "")}");
         Vector2 position = new(960f, 200f);
         // The title is scaled to fit 1600 px wide, capped at 3. For example, text measuring 800 px
         // gets a scale of 2, and text measuring 400 px is capped at 3.

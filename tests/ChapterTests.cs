@@ -104,6 +104,9 @@ public class ChapterTests : World {
         AreaComplete complete = new AreaComplete(session);
         Call(typeof(FenriToModule), "AlvetecCompleteTitle", complete);
         Assert.Equal("Chapter Full Clear", complete.title.Text);
+        complete = new AreaComplete(new Session(Key("Dong_0/0Eugolorp", AreaMode.BSide)));
+        Call(typeof(FenriToModule), "AlvetecCompleteTitle", complete);
+        Assert.Equal("B-Side Complete", complete.title.Text);
         complete = new AreaComplete(new Session(Key("Dong_0/7TimmusEht", AreaMode.BSide)));
         Call(typeof(FenriToModule), "AlvetecCompleteTitle", complete);
         Assert.Null(complete.title);
