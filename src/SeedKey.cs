@@ -105,8 +105,8 @@ public class SeedKey : Entity {
 
     public void SetWind() {
         // The guard keeps origPattern from being overwritten by the target pattern on later
-        // frames.
-        if (windTriggered) return;
+        // frames. A room without a wind controller has no wind to change.
+        if (windTriggered || wind == null) return;
         origPattern = wind.pattern;
         wind.SetPattern(targetPattern);
         windTriggered = true;

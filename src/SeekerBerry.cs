@@ -91,6 +91,7 @@ public class SeekerBerry : Strawberry {
 
     private void OnSeeker(Seeker seeker) {
         if (Free && !WaitingOnSeeds && !Follower.HasLeader) {
+            ClearReturnHome();
             ReturnHomeWhenLost = true;
             this.seeker = seeker;
             Leader leader = seeker.Get<Leader>();
@@ -125,7 +126,7 @@ public class SeekerBerry : Strawberry {
         if (dashListener != null) {
             dashListener.OnDash = OnDashPlayer;
         }
-        // Return home starts only once, and never after seeker collection has begun.
+        // Return home starts only once per loss, and never after seeker collection has begun.
         if (!returningHome && !seekerCollecting) {
             returningHome = true;
             losePlayerLeader();
@@ -205,6 +206,11 @@ public class SeekerBerry : Strawberry {
             yield return 0.2f;
         }
         Depth = -2000010;
+        // Recorded as collected, in the save and the session, so it counts and does not come back.
+        Session session = SceneAs<Level>().Session;
+        session.Strawberries.Add(ID);
+        session.DoNotLoad.Add(ID);
+        SaveData.Instance.AddStrawberry(session.Area, ID, Golden);
         int index = 0;
         // Colour precedence: Moon 3, then ghost 1, then golden 2, else 0.
         if (Moon) { index = 3; }

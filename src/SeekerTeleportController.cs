@@ -10,8 +10,8 @@ using Mono.Cecil.Cil;
 namespace Celeste.Mod.FenriTo
 {
     /// <summary>
-    /// The room name is read by the PlayerSeeker end-cutscene hook. An empty attribute yields an
-    /// empty room name, which replaces the default target.
+    /// The room name is read by the PlayerSeeker end-cutscene hook. An empty attribute keeps the
+    /// default target.
     /// </summary>
     [CustomEntity("FenriTo/seekerTeleportController")]
     [Tracked(false)]
@@ -78,8 +78,8 @@ namespace Celeste.Mod.FenriTo
         }
         private static string GetTargetRoom(string orig, SeekerTeleportController controller)
         {
-            // With no controller in the level, the vanilla room is used.
-            if (controller == null) return orig;
+            // With no controller in the level, or no room named, the vanilla room is used.
+            if (controller == null || string.IsNullOrEmpty(controller.room)) return orig;
             return controller.room;
         }
     }

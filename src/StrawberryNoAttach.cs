@@ -53,18 +53,18 @@ namespace Celeste.Mod.FenriTo
         }
 
         /// <summary>
-        /// ReturnRoutine changes depth in its vanilla form. Resetting depth to 0 before running it
+        /// ReturnRoutine changes depth in its vanilla form. Resetting depth to 0 after running it
         /// keeps these seeds at their constructor depth when they return.
         /// </summary>
         private static IEnumerator ResetReturnDepth(On.Celeste.StrawberrySeed.orig_ReturnRoutine orig, StrawberrySeed self)
         {
-            if (self is StrawberrySeedNoAttach)
-                self.Depth = 0;
             IEnumerator origEnum = orig(self);
             while (origEnum.MoveNext())
             {
                 yield return origEnum.Current;
             }
+            if (self is StrawberrySeedNoAttach)
+                self.Depth = 0;
         }
     }
 

@@ -47,8 +47,8 @@ namespace Celeste.Mod.FenriTo
             TheoCrystal theo = player.level.Tracker.GetEntity<TheoCrystal>();
 
             // A level with no TheoCrystal always passes. Otherwise the player must be holding
-            // something, and the check does not confirm that it is Theo.
-            return theo == null || (player.Holding != null && player.Holding.IsHeld);
+            // Theo.
+            return theo == null || (player.Holding != null && player.Holding.IsHeld && player.Holding.Entity is TheoCrystal);
         }
 
         // helper methods for IL

@@ -13,6 +13,7 @@ public class BerryTests : World {
     [Fact]
     public void Job21_SeekerCarriesAndCollectsItsBerryAndGathersItsSeeds() {
         Level level = Reflection();
+        SaveData save = Save(level.Session.Area);
         Seeker seeker = new Seeker(Data("seeker", 100, 100), Vector2.Zero);
         level.Add(seeker);
         level.Add(new SeekerBerry(Data("FenriTo/seekerBerry", 100, 100, 1, values: ("winged", true)), Vector2.Zero, new EntityID("a-00", 1)));
@@ -24,6 +25,9 @@ public class BerryTests : World {
         Frames(level, 30);
         Assert.Null(berry.Scene);
         Assert.Single(level.Entities.OfType<StrawberryPoints>());
+        Assert.Contains(berry.ID, level.Session.Strawberries);
+        Assert.Contains(berry.ID, level.Session.DoNotLoad);
+        Assert.Equal(1, save.GetLevelSetStatsFor("Dong_0").TotalStrawberries);
 
         level = Reflection();
         seeker = new Seeker(Data("seeker", 0, 0), Vector2.Zero);
@@ -42,6 +46,20 @@ public class BerryTests : World {
         Assert.Empty(level.Entities.OfType<SeekerBerrySeed>());
         Assert.Same(berry, seeker.Get<Leader>().Followers.Single().Entity);
         Assert.Equal(seeker.Position, berry.Position);
+
+        level = Reflection();
+        berry = new SeekerBerry(Data("FenriTo/seekerBerry", 100, 100, 3), Vector2.Zero, new EntityID("a-00", 3));
+        level.Add(berry);
+        Frames(level);
+        for (int death = 0; death < 2; death++) {
+            seeker = new Seeker(Data("seeker", 150, 100), Vector2.Zero);
+            level.Add(seeker);
+            berry.Get<SeekerCollider>().OnCollide(seeker);
+            berry.Position = seeker.Position;
+            SeekerBerry.BeforeSeekerDied(seeker);
+            Frames(level, 30);
+            Assert.Equal(new Vector2(100, 100), berry.Position);
+        }
     }
 
     [Fact]
@@ -74,14 +92,16 @@ public class BerryTests : World {
         StrawberrySeedNoAttach seed = Assert.IsType<StrawberrySeedNoAttach>(level.Tracker.GetEntity<StrawberrySeed>());
         Assert.Null(seed.Get<StaticMover>());
         Assert.Equal(-1000000, seed.Depth);
-        level.Tracker.GetEntity<Player>().Leader.LoseFollowers();
-        Frames(level);
+        Player player = level.Tracker.GetEntity<Player>();
+        player.Leader.LoseFollowers();
+        player.Position = new Vector2(20, 20);
+        Frames(level, 30);
         Assert.Equal(0, seed.Depth);
 
-        StrawberrySeed plain = new StrawberrySeed(seed.Strawberry, new Vector2(300, 170), 1, false);
+        StrawberrySeed plain = new StrawberrySeed(seed.Strawberry, new Vector2(20, 20), 1, false);
         level.Add(plain);
         Frames(level, 2);
-        level.Tracker.GetEntity<Player>().Leader.LoseFollowers();
+        player.Leader.LoseFollowers();
         Frames(level);
         Assert.Equal(-1000000, plain.Depth);
     }

@@ -90,8 +90,9 @@ public class RoomTests : World {
 
     [Fact]
     public void Job20_SeedKeyGathersSeedsIntoAKeyWithWindWhileCarried() {
-        Areas(("Dong_0/6Noitcelfer", 1, new[] { Room("a-00", Data("player", 20, 20), Data("windController", values: ("pattern", "Left")),
-            new EntityData { Name = "FenriTo/seedKey", ID = 5, Position = new Vector2(100, 100), Nodes = new[] { new Vector2(20, 20), new Vector2(200, 150) }, Values = { ["pattern"] = "Up" } }) }));
+        EntityData seedKey = new EntityData { Name = "FenriTo/seedKey", ID = 5, Position = new Vector2(100, 100), Nodes = new[] { new Vector2(20, 20), new Vector2(200, 150) }, Values = { ["pattern"] = "Up" } };
+        Areas(("Dong_0/6Noitcelfer", 1, new[] { Room("a-00", Data("player", 20, 20), Data("windController", values: ("pattern", "Left")), seedKey),
+            Room("a-01", Data("player", 20, 20), seedKey) }));
         Level level = Load(Key("Dong_0/6Noitcelfer"), "a-00");
         Frames(level, 2);
         Player player = level.Tracker.GetEntity<Player>();
@@ -110,6 +111,10 @@ public class RoomTests : World {
         Frames(level);
         Assert.Empty(level.Entities.OfType<SeedKeySeed>());
         Assert.Single(level.Entities.OfType<Key>());
+
+        level = Load(Key("Dong_0/6Noitcelfer"), "a-01");
+        Frames(level, 2);
+        Assert.True(level.Tracker.GetEntity<Player>().ClimbHopBlockedCheck());
     }
 
     [Fact]
