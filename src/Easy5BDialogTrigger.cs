@@ -124,7 +124,7 @@ namespace Celeste.Mod.FenriTo
 
                 Option selected = currentOptions[currentOptionIndex];
 
-                selected.Question.OnConfirm();
+                selected.Answer.OnConfirm();
                 // Clearing the list stops Update and Render from touching the options after the
                 // choice.
                 currentOptions = null;
@@ -232,7 +232,7 @@ namespace Celeste.Mod.FenriTo
 
         private class Option
         {
-            public Answer Question;
+            public Answer Answer;
             public float Highlight;
 
             public const float Width = 1400f;
@@ -243,15 +243,15 @@ namespace Celeste.Mod.FenriTo
 
             public const float TextScale = 0.7f;
 
-            public Option(Answer question)
+            public Option(Answer answer)
             {
-                Question = question;
+                Answer = answer;
             }
 
             public void Update()
             {
                 // Assumes the answer dialog contains a portrait; without one Portrait is null.
-                Question.Portrait.Update();
+                Answer.Portrait.Update();
             }
 
             public void Render(Vector2 position, float ease)
@@ -263,26 +263,26 @@ namespace Celeste.Mod.FenriTo
                 Color color = Color.Lerp(Color.Gray, Color.White, highlight) * ease2;
                 float scale = MathHelper.Lerp(0.6f, 1f, highlight) * ease2;
                 Color portColor = Color.White * (0.5f + highlight * 0.5f);
-                GFX.Portraits[Question.Textbox].Draw(position, Vector2.Zero, color);
-                Facings facing = Question.PortraitSide;
+                GFX.Portraits[Answer.Textbox].Draw(position, Vector2.Zero, color);
+                Facings facing = Answer.PortraitSide;
                 if (SaveData.Instance != null && SaveData.Instance.Assists.MirrorMode)
                 {
                     // Mirror mode flips which side the portrait sits on.
                     facing = (Facings)(-(int)facing);
                 }
                 var actualScale = 100f;
-                Question.Portrait.Scale = Vector2.One * (actualScale / Question.PortraitSize);
+                Answer.Portrait.Scale = Vector2.One * (actualScale / Answer.PortraitSize);
                 if (facing == Facings.Right)
                 {
-                    Question.Portrait.Position = position + new Vector2(Option.Width - actualScale*0.5f - Option.Padding, Option.Height * 0.5f);
-                    Question.Portrait.Scale.X *= -1f;
+                    Answer.Portrait.Position = position + new Vector2(Option.Width - actualScale*0.5f - Option.Padding, Option.Height * 0.5f);
+                    Answer.Portrait.Scale.X *= -1f;
                 }
                 else
                 {
-                    Question.Portrait.Position = position + new Vector2(actualScale * 0.5f + Option.Padding, Option.Height * 0.5f);
+                    Answer.Portrait.Position = position + new Vector2(actualScale * 0.5f + Option.Padding, Option.Height * 0.5f);
                 }
-                Question.Portrait.Color = portColor * ease2;
-                Question.Portrait.Render();
+                Answer.Portrait.Color = portColor * ease2;
+                Answer.Portrait.Render();
                 // Vertically centers one text line in the 140-pixel box.
                 float margin = (Option.Height - ActiveFont.LineHeight*TextScale) / 2f;
                 Vector2 textPosition = new Vector2(0f, position.Y+70);
@@ -297,7 +297,7 @@ namespace Celeste.Mod.FenriTo
                 {
                     textPosition.X = position.X + Option.Padding + margin + actualScale;
                 }
-                Question.AnswerText.Draw(textPosition, justify, Vector2.One * TextScale, scale, 0, int.MaxValue);
+                Answer.AnswerText.Draw(textPosition, justify, Vector2.One * TextScale, scale, 0, int.MaxValue);
             }
         }
     }

@@ -44,8 +44,8 @@ namespace Celeste.Mod.FenriTo
                     hitbox.Position.X = 800;
                     hitbox.Position.Y = 800;
                 }
-                MustGoDownWithTheoTrigger mgdwt = Scene.Tracker.GetEntity<MustGoDownWithTheoTrigger>();
-                if (mgdwt != null) mgdwt.RemoveSelf();
+                MustGoDownWithTheoTrigger mustGoDownTrigger = Scene.Tracker.GetEntity<MustGoDownWithTheoTrigger>();
+                if (mustGoDownTrigger != null) mustGoDownTrigger.RemoveSelf();
                 triggered = true;
             }
         }

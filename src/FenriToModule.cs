@@ -55,7 +55,7 @@ public class FenriToModule : EverestModule {
         On.Celeste.Strawberry.OnCollect += AlvetecTrackGoldenInSession;
         journalHook = new ILHook(makeJournalMethod.GetStateMachineTarget(), AlvetecJournalProgressIL);
         On.Celeste.CrystalStaticSpinner.ctor_EntityData_Vector2_CrystalColor
-            += EtstelcSetSpinnerColor;
+            += AlvetecSetSpinnerColor;
         Everest.Events.Level.OnLoadEntity += AlvetecSetSpinnerType;
         On.Celeste.SaveData.Start += AlvetecRemoveOldBerries;
         StrawberrySeedNoAttach.Load();
@@ -89,7 +89,7 @@ public class FenriToModule : EverestModule {
         On.Celeste.SaveData.RegisterCompletion -= AlvetecCheckGoldenFullClear;
         On.Celeste.Strawberry.OnCollect -= AlvetecTrackGoldenInSession;
         journalHook.Dispose();
-        On.Celeste.CrystalStaticSpinner.ctor_EntityData_Vector2_CrystalColor -= EtstelcSetSpinnerColor;
+        On.Celeste.CrystalStaticSpinner.ctor_EntityData_Vector2_CrystalColor -= AlvetecSetSpinnerColor;
         Everest.Events.Level.OnLoadEntity -= AlvetecSetSpinnerType;
         On.Celeste.SaveData.Start -= AlvetecRemoveOldBerries;
         StrawberrySeedNoAttach.Unload();
@@ -511,7 +511,7 @@ public class FenriToModule : EverestModule {
 
     #region Core
 
-    private static void EtstelcSetSpinnerColor(On.Celeste.CrystalStaticSpinner.orig_ctor_EntityData_Vector2_CrystalColor orig, CrystalStaticSpinner self, EntityData data, Vector2 offset, CrystalColor color) {
+    private static void AlvetecSetSpinnerColor(On.Celeste.CrystalStaticSpinner.orig_ctor_EntityData_Vector2_CrystalColor orig, CrystalStaticSpinner self, EntityData data, Vector2 offset, CrystalColor color) {
         Session session = null;
         // While a level is loading, Engine.Scene is still the LevelLoader, so the session is taken
         // from the level it is building.

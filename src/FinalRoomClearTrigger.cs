@@ -30,14 +30,14 @@ namespace Celeste.Mod.FenriTo
                 List<Entity> removeList = new List<Entity>();
                 foreach (Entity e in scene.Entities)
                 {
-                    if(e is LightningBreakerBox lbb)
+                    if(e is LightningBreakerBox breakerBox)
                     {
                         // Awaking a box with no static movers attaches them first, so
                         // DestroyStaticMovers has something to destroy. The box itself is removed
                         // too.
-                        if (lbb.staticMovers.Count == 0)
+                        if (breakerBox.staticMovers.Count == 0)
                             e.Awake(scene);
-                        lbb.DestroyStaticMovers();
+                        breakerBox.DestroyStaticMovers();
                     }
                     else if(!(e is Lightning || e is WindTrigger || e is ChangeRespawnTrigger || e is BadelineBoost || e is FlingBird || e is CameraOffsetTrigger || (e is CameraTargetTrigger && e.Width < 3000f)))
                     {

@@ -44,7 +44,7 @@ public class RemoveTheoTrigger : Trigger {
                     else if (entity is TempleGate gate && gate.Type == TempleGate.Types.TouchSwitches) entity.RemoveSelf();
                 } else if (level == "c-10") {
                     if (entity is TouchSwitch) entity.RemoveSelf();
-                    else if (entity is TempleGate gate1 && gate1.Type == TempleGate.Types.TouchSwitches) entity.RemoveSelf();
+                    else if (entity is TempleGate gate && gate.Type == TempleGate.Types.TouchSwitches) entity.RemoveSelf();
                     else if (entity is CoverupWall wall && wall.Width == 40) entity.RemoveSelf();
                     else if (entity is ExitBlock) entity.RemoveSelf();
                     else if (entity is SwapBlock) entity.RemoveSelf();

@@ -82,11 +82,11 @@ public class SeekerBerry : Strawberry {
 
     // on seeker subject to silent seeker setting
     public void OnSeekerSilent(Seeker seeker) {
-        bool temp = silentSeeker;
+        bool wasSilent = silentSeeker;
         silentSeeker = true;
         OnSeeker(seeker);
         // The previous value is restored, so the silent setting lasts only for this call.
-        silentSeeker = temp;
+        silentSeeker = wasSilent;
     }
 
     private void OnSeeker(Seeker seeker) {
@@ -142,8 +142,8 @@ public class SeekerBerry : Strawberry {
             foreach (Tween tween in Components.GetAll<Tween>()) {
                 if (tween.Mode == Tween.TweenMode.Oneshot) tweenToRemove.Add(tween);
             }
-            foreach (Tween tweenToRemove in tweenToRemove) {
-                Remove(tweenToRemove);
+            foreach (Tween tween in tweenToRemove) {
+                Remove(tween);
             }
             tweenToRemove.Clear();
         }

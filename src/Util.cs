@@ -63,8 +63,8 @@ public static class Util {
 	public static void CloneInstr(this ILCursor cursor, int offset = 0) {
 		// Re-emits the opcode and operand of the instruction at Index + offset at the cursor,
 		// duplicating it.
-		Instruction setbpos = cursor.Instrs[cursor.Index + offset];
-		cursor.Emit(setbpos.OpCode, setbpos.Operand);
+		Instruction instr = cursor.Instrs[cursor.Index + offset];
+		cursor.Emit(instr.OpCode, instr.Operand);
 	}
 
 	public static Instruction OffsetInstr(this Instruction instr, int offset = 0) {
