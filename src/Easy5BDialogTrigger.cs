@@ -76,7 +76,7 @@ namespace Celeste.Mod.FenriTo
             {
                 // Locks the player in a dummy state so input drives only the menu until OnEnd
                 // unlocks it.
-                player.StateMachine.State = 11;
+                player.StateMachine.State = Player.StDummy;
                 player.StateMachine.Locked = true;
                 player.ForceCameraUpdate = true;
                 // Add question
@@ -167,7 +167,7 @@ namespace Celeste.Mod.FenriTo
             public override void OnEnd(Level level)
             {
                 player.StateMachine.Locked = false;
-                player.StateMachine.State = 0;
+                player.StateMachine.State = Player.StNormal;
                 player.ForceCameraUpdate = false;
                 if (WasSkipped)
                 {

@@ -154,7 +154,7 @@ public class FenriToModule : EverestModule {
     }
     private static string AlvetecUnlockBSideKey(string orig, OuiChapterPanel panel) {
         if(Util.IsAlvetecArea(panel.Data)) {
-            return "Dong_0_Unlock_BSide";
+            return Util.UnlockText;
         }
         
         return orig;
@@ -281,7 +281,7 @@ public class FenriToModule : EverestModule {
         if(!Util.IsAlvetecAreaKey(area))
             return;
 
-        if(Util.SafePath(area.SID) == "Dong_0_7TimmusEht") {
+        if(Util.SafePath(area.SID) == Util.TimmusEht) {
             // spoilers
             complete.title = null;
             return;
@@ -312,7 +312,7 @@ public class FenriToModule : EverestModule {
         AreaKey area = session.Area;
         if(!Util.IsAlvetecAreaKey(area))
             return;
-        unlockedBSide.text = ActiveFont.FontSize.AutoNewline(Dialog.Clean("Dong_0_Cassette"), 900);
+        unlockedBSide.text = ActiveFont.FontSize.AutoNewline(Dialog.Clean(Util.CassetteText), 900);
     }
 
     private static void AlvetecChapterPanelReset(On.Celeste.OuiChapterPanel.orig_Reset orig, OuiChapterPanel self) {
@@ -320,15 +320,15 @@ public class FenriToModule : EverestModule {
         if(Util.IsAlvetecArea(self.Data)) {
             // PadLeft(2) keeps titles aligned, so chapter index 7 becomes " 7" while 12 stays
             // "12".
-            self.chapter = Dialog.Get("Dong_0_Title").Replace("{x}", self.Area.ChapterIndex.ToString().PadLeft(2));
+            self.chapter = Dialog.Get(Util.TitleText).Replace("{x}", self.Area.ChapterIndex.ToString().PadLeft(2));
             foreach(OuiChapterPanel.Option modeOption in self.modes) {
                 string alvetecDialog = null;
                 if(modeOption.ID == "A")
-                    alvetecDialog = self.Data.Interlude_Safe ? "Dong_0_Begin" : "Dong_0_Climb";
+                    alvetecDialog = self.Data.Interlude_Safe ? Util.BeginText : Util.ClimbText;
                 else if(modeOption.ID == "B")
-                    alvetecDialog = "Dong_0_Remix_B";
+                    alvetecDialog = Util.BSideText;
                 else if(modeOption.ID == "C")
-                    alvetecDialog = "Dong_0_Remix_C";
+                    alvetecDialog = Util.CSideText;
                 modeOption.Label = Dialog.Clean(alvetecDialog);
                 // Only the A-mode label is upper-cased after lookup.
                 if(modeOption.ID == "A")
@@ -340,7 +340,7 @@ public class FenriToModule : EverestModule {
     private static OuiChapterPanel.Option AlvetecAddRemixButton(On.Celeste.OuiChapterPanel.orig_AddRemixButton orig, OuiChapterPanel self) {
         var result = orig(self) as OuiChapterPanel.Option;
         if(Util.IsAlvetecArea(self.Data)) {
-            result.Label = Dialog.Clean("Dong_0_Remix_B");
+            result.Label = Dialog.Clean(Util.BSideText);
         }
         return result;
     }
@@ -364,9 +364,9 @@ public class FenriToModule : EverestModule {
         // vanilla golden flag is kept as is.
         if(Util.IsAlvetecArea(panel.Data) && panel.RealStats.Modes[(int)panel.Area.Mode].Completed) {
             string SID = Util.SafePath(panel.Area.SID);
-            if(SID == "Dong_0_0Eugolorp")
+            if(SID == Util.Eugolorp)
                 return Util.FoundAllCars(SaveData.Instance);
-            else if(SID == "Dong_0_8Eugolipe")
+            else if(SID == Util.Eugolipe)
                 return Util.FoundCarKey(SaveData.Instance);
         }
         return orig;
@@ -376,38 +376,38 @@ public class FenriToModule : EverestModule {
         orig();
         foreach(AreaData areaData in AreaData.Areas) {
             string SID = Util.SafePath(areaData.SID);
-            if(SID == "Dong_0_0Eugolorp") {
+            if(SID == Util.Eugolorp) {
                 // Eugolorp
                 areaData.Interlude_Safe = true;
-            } else if(SID == "Dong_0_1YticNekasrof") {
+            } else if(SID == Util.YticNekasrof) {
                 areaData.CompleteScreenName = "ForsakenCity";
-            } else if(SID == "Dong_0_2EtisDlo") {
+            } else if(SID == Util.EtisDlo) {
                 areaData.CompleteScreenName = "OldSite";
-            } else if(SID == "Dong_0_3TroserLaitselec") {
+            } else if(SID == Util.TroserLaitselec) {
                 // Resort
                 areaData.CompleteScreenName = "CelestialResort";
-            } else if(SID == "Dong_0_4EgdirNedlog") {
+            } else if(SID == Util.EgdirNedlog) {
                 // Ridge
                 areaData.CompleteScreenName = "Cliffside";
                 areaData.Spike = "cliffside";
-            } else if(SID == "Dong_0_5ElpmetRorrim") {
+            } else if(SID == Util.ElpmetRorrim) {
                 // Temple
                 areaData.CompleteScreenName = "MirrorTemple";
-            } else if(SID == "Dong_0_6Noitcelfer") {
+            } else if(SID == Util.Noitcelfer) {
                 // Reflection
                 areaData.CompleteScreenName = "Fall";
                 areaData.Spike = "reflection";
-            } else if(SID == "Dong_0_7TimmusEht") {
+            } else if(SID == Util.TimmusEht) {
                 // Summit
                 areaData.CompleteScreenName = "Summit";
                 areaData.Spike = "outline";
-            } else if(SID == "Dong_0_8Eugolipe") {
+            } else if(SID == Util.Eugolipe) {
                 // Eugolipe
                 areaData.Interlude_Safe = true;
-            } else if(SID == "Dong_0_9Eroc") {
+            } else if(SID == Util.Eroc) {
                 // Core
                 areaData.CompleteScreenName = "Core";
-            } else if(SID == "Dong_0_Lleweraf") {
+            } else if(SID == Util.Lleweraf) {
                 // The final chapter cannot be full cleared and is flagged as the final chapter.
                 areaData.CanFullClear = false;
                 areaData.IsFinal_Safe = true;
@@ -461,7 +461,7 @@ public class FenriToModule : EverestModule {
         Session session = ((Level)self.Scene).Session;
         if(Util.IsAlvetecAreaKey(session.Area)) {
             if(self.Golden)
-                session.SetFlag("Alvetec_Golden_" + self.ID.ToString(), true);
+                session.SetFlag(Util.GoldenPrefix + self.ID.ToString(), true);
         }
     }
 
@@ -524,7 +524,7 @@ public class FenriToModule : EverestModule {
         if(session != null) {
             AreaKey area = session.Area;
             if(Util.IsAlvetecAreaKey(area)) {
-                if(Util.SafePath(area.SID) == "Dong_0_Lleweraf") {
+                if(Util.SafePath(area.SID) == Util.Lleweraf) {
                     // The color is changed before orig, so the constructor builds the spinner with
                     // the rainbow color.
                     color = CrystalColor.Rainbow;
@@ -566,11 +566,11 @@ public class FenriToModule : EverestModule {
         
         // The level set is matched by its path-safe name. If this save has never touched the set,
         // nothing is removed.
-        LevelSetStats levelSetStats = SaveData.Instance.LevelSets.Find(set => Util.SafePath(set.Name) == "Dong_0");
+        LevelSetStats levelSetStats = SaveData.Instance.LevelSets.Find(set => Util.SafePath(set.Name) == Util.Alvetec);
 
         if(levelSetStats != null) {
-            RemoveBerry(levelSetStats, "Dong_0_1YticNekasrof", "1");
-            RemoveBerry(levelSetStats, "Dong_0_2EtisDlo", "3");
+            RemoveBerry(levelSetStats, Util.YticNekasrof, "1");
+            RemoveBerry(levelSetStats, Util.EtisDlo, "3");
         }
     }
 

@@ -44,7 +44,7 @@ public class IntroCarDialogTrigger : Trigger
                     }
                     // At 29 or more registered cars the found-all marker is set, otherwise it is
                     // cleared, so it follows the current count.
-                    if (FenriToModule.AlvetecSaveData.RegisteredIntroCars >= 29)
+                    if (FenriToModule.AlvetecSaveData.RegisteredIntroCars >= Util.CarCount)
                     {
                         Util.SetFoundAllCars(SaveData.Instance, true);
                         Scene.Add(new DialogCutscene(allCarEntry, player, endLevel));

@@ -26,6 +26,6 @@ public class RegisterIntroCarTrigger : Trigger {
         Session session = SceneAs<Level>().Session;
         // DoNotLoad keeps the trigger from coming back when the room reloads in this session.
         session.DoNotLoad.Add(ID);
-        session.SetFlag("Alvetec_Car_" + ID.ToString());
+        session.SetFlag(Util.IntroCarPrefix + ID.ToString());
     }
 }

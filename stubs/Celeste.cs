@@ -451,6 +451,8 @@ public class BloomPoint : Component {
 [Tracked]
 public class Player : Actor {
     public enum IntroTypes { None, Respawn }
+    public const int StNormal = 0;
+    public const int StDummy = 11;
 
     public Level level;
     public Leader Leader;
