@@ -102,8 +102,8 @@ namespace Celeste.Mod.FenriTo
             // Center a 320x180 view on the seeker, then clamp so the camera never shows past the
             // level bounds.
             Vector2 camTo = seeker.Position - new Vector2(320 / 2, 180 / 2);
-            camTo = Calc.Clamp(camTo, (float)level.Bounds.Left, (float)level.Bounds.Top,
-                (float)(level.Bounds.Right - 320), (float)(level.Bounds.Bottom - 180));
+            camTo = Calc.Clamp(camTo, level.Bounds.Left, level.Bounds.Top,
+                level.Bounds.Right - 320, level.Bounds.Bottom - 180);
             Add(new Coroutine(CameraTo(camTo, 3.5f, Ease.CubeInOut)));
             // Waits past the 3.5s camera move and the 4s spin so both finish before combining.
             yield return 4f;

@@ -142,7 +142,7 @@ namespace Celeste.Mod.FenriTo
                         // Highlight moves toward 1 on the selected row and 0 elsewhere at 4 per
                         // second, so it takes a quarter second to switch.
                         currentOptions[i].Highlight = Calc.Approach(currentOptions[i].Highlight,
-                            (float)((currentOptionIndex == i) ? 1 : 0), Engine.DeltaTime * 4f);
+                            (currentOptionIndex == i) ? 1 : 0, Engine.DeltaTime * 4f);
                     }
                 }
                 base.Update();
@@ -158,7 +158,7 @@ namespace Celeste.Mod.FenriTo
                 int i = 0;
                 foreach (Option option in currentOptions)
                 {
-                    Vector2 position = new Vector2(260f, 120f + 160f * (float)i);
+                    Vector2 position = new Vector2(260f, 120f + 160f * i);
                     option.Render(position, optionEase);
                     i++;
                 }
@@ -205,9 +205,8 @@ namespace Celeste.Mod.FenriTo
                 this.AnswerText = FancyText.Parse(Dialog.Get(AnswerID), (int)Math.Floor(width), -1, 1f, default, null);
                 foreach (var node in AnswerText.Nodes)
                 {
-                    if (node is FancyText.Portrait)
+                    if (node is FancyText.Portrait p)
                     {
-                        FancyText.Portrait p = node as FancyText.Portrait;
                         Portrait = GFX.PortraitsSpriteBank.Create(p.SpriteId);
                         Portrait.Play(p.IdleAnimation, false, false);
                         PortraitSide = (Facings)p.Side;

@@ -338,7 +338,7 @@ public class FenriToModule : EverestModule {
     }
 
     private static OuiChapterPanel.Option AlvetecAddRemixButton(On.Celeste.OuiChapterPanel.orig_AddRemixButton orig, OuiChapterPanel self) {
-        var result = orig(self) as OuiChapterPanel.Option;
+        OuiChapterPanel.Option result = orig(self);
         if(Util.IsAlvetecArea(self.Data)) {
             result.Label = Dialog.Clean(Util.BSideText);
         }
@@ -588,8 +588,7 @@ public class FenriToModule : EverestModule {
                 string[] ID_split = berryID.ToString().Split(':');
 
                 if(ID_split[0] == levelName && (ID == null || ID_split[1] == ID)) {
-                    string id = nameof(FenriToModule);
-                    Logger.Log(id, $"removing old berry in {mapName}, level:{levelName}, ID:{(ID == null ? "" : ID)}");
+                    Logger.Log(nameof(FenriToModule), $"removing old berry in {mapName}, level:{levelName}, ID:{(ID == null ? "" : ID)}");
                     // Both the area and the level set totals drop by one to keep the counts
                     // consistent with the list.
                     map.Modes[0].Strawberries.Remove(berryID);

@@ -44,7 +44,7 @@ namespace Celeste.Mod.FenriTo
             // Uses index 0 under the current room name.
             key = new Key(Position, new EntityID(session.Level, 0), null);
             PlayerCollider playerCollider = key.Get<PlayerCollider>();
-            playerCollider.OnCollide += new Action<Player>(KeyOnPlayer);
+            playerCollider.OnCollide += KeyOnPlayer;
             Scene.Add(key);
         }
         private void KeyOnPlayer(Player player)

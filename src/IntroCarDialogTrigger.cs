@@ -27,7 +27,7 @@ public class IntroCarDialogTrigger : Trigger
     {
         if (!triggered)
         {
-            if (Scene as Level is Level level)
+            if (Scene is Level level)
             {
                 Session session = level.Session;
                 // The flag name includes this entity's id, so each placement has its own once-only

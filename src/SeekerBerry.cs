@@ -216,7 +216,7 @@ public class SeekerBerry : Strawberry {
         if (Moon) { index = 3; }
         else if (isGhostBerry) { index = 1; }
         else if (Golden) { index = 2; }
-        Audio.Play("event:/game/general/strawberry_get", Position, "colour", (float) index, "count", (float) collectIndex);
+        Audio.Play("event:/game/general/strawberry_get", Position, "colour", index, "count", collectIndex);
         sprite.Play("collect", false, false);
         // Points appear and the berry is removed only after the collect animation ends.
         while (sprite.Animating) {

@@ -16,13 +16,12 @@ namespace Celeste.Mod.FenriTo
         /// </summary>
         public StrawberryNoAttach(EntityData data, Microsoft.Xna.Framework.Vector2 offset, EntityID gid) : base(data, offset, gid)
         {
-            var _seeds = Seeds;
-            if (_seeds != null)
+            if (Seeds != null)
             {
-                _seeds.Clear();
+                Seeds.Clear();
                 for (int i = 0; i < data.Nodes.Length; i++)
                 {
-                    _seeds.Add(new StrawberrySeedNoAttach(this, offset + data.Nodes[i], i, isGhostBerry));
+                    Seeds.Add(new StrawberrySeedNoAttach(this, offset + data.Nodes[i], i, isGhostBerry));
                 }
             }
         }

@@ -32,8 +32,8 @@ namespace Celeste.Mod.FenriTo
                     killList.Add(item);
                 else if (RemoveTarget && item.GetType() == typeof(CameraTargetTrigger) && item.Width < 3000) // seperated camera
                     killList.Add(item);
-                else if (item is AlvetecCameraOffsetTrigger)
-                    (item as AlvetecCameraOffsetTrigger).Working = true;
+                else if (item is AlvetecCameraOffsetTrigger alvetecTrigger)
+                    alvetecTrigger.Working = true;
             }
             foreach (Trigger k in killList)
             {

@@ -210,7 +210,7 @@ public static class Util {
 
 	public static bool HasCollectedAllBerryExceptGolden(Session session) {
 		string levelSet = session.Area.LevelSet;
-		LevelSetStats levelSetStats = (SaveData.Instance.GetLevelSetStatsFor(levelSet));
+		LevelSetStats levelSetStats = SaveData.Instance.GetLevelSetStatsFor(levelSet);
 		int offset;
 		if (levelSetStats != null) {
 			offset = levelSetStats.AreaOffset;
